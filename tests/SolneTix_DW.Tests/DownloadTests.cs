@@ -84,9 +84,7 @@ public class DownloadTests
 		Assert.Equal(new byte[] { 0x04 | 0x10 | 3, 0x04 | 0x08 | 0x40 | 1, 0xFF, 2, 0xFF }, memory.Skip(256).Take(5));
 		Assert.Equal(new byte[] { 0, 0, 0x08, 0x02, 0, 0, 0x08, 0x01, 0, 1, 0x08, 0x03, 0, 2, 0x08, 0x04, 0xFF }, memory.Skip(6 * 256).Take(17));
 		Assert.Equal(new byte[] { 254, 1, 2, 3, 127, 1, 2, 3, 0xFF }, memory.Skip(22 * 256).Take(9));
-		Assert.Equal(new byte[] { 0x25 }, memory.Skip(40 * 256).Take(1));
-		Assert.Equal(new byte[] { 0x26 }, memory.Skip(40 * 256 + 16).Take(1));
-		Assert.Equal(new byte[] { 0x45 }, memory.Skip(44 * 256).Take(1));
+		Assert.Equal((0x25, 0x26, 0x45), (memory[40 * 256], memory[40 * 256 + 16], memory[44 * 256]));
 		Assert.Equal(new byte[] { 1, 2, 0x0A, 0x0B, 0xFF }, memory.Skip(48 * 256).Take(5));
 	}
 
