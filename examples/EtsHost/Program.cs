@@ -34,7 +34,8 @@ foreach (var control in download.Procedure.LoadControls)
 device.ParameterInstanceRefs.RemoveAt(1);
 var plugIn = new DKDw(device, null);
 var refused = plugIn.RunDownloadPass(new LoadDeviceOptions(), default(DeviceAccessType), new ImageSegments());
-Console.WriteLine($"Download without parameter 483: {refused.Code} {plugIn.ProgressTexts[(uint)refused.Code]}");
+var text = refused.Procedure.LoadControls.OfType<ProgressText>().Last();
+Console.WriteLine($"Download without parameter 483: {plugIn.ProgressTexts[(uint)text.TextId]}");
 
 // What the device holds: memory bytes, and properties by (object, property id)
 var memory = new Dictionary<uint, byte> { [264] = 0x2A, [269] = 0x00 };

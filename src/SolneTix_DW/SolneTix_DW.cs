@@ -158,7 +158,9 @@ namespace SolneTix
 			flagFalloLectura=0;
 			if (Read_Instalation() == 1)
 			{
-				return new MultiPassResult(Download_Procedure, true, 1001);
+				Download_Procedure.LoadControls.Add(new ProgressText(1001));
+				Download_Procedure.LoadControls.Add(new Disconnect());
+				return new MultiPassResult(Download_Procedure, true, 100);
 			}
 			if (Read_Scripts() == 1)
 			{

@@ -75,17 +75,17 @@ namespace Knx.Ets.Sdk.PlugIn
 	{
 		public static readonly MultiPassResult Empty = new MultiPassResult(null, true, 0);
 
-		// code: a progress value, or the number of a text in ProgressTexts.
-		public MultiPassResult(DownloadProcedure procedure, bool isLastPass, int code)
+		// progress: how much of the whole job is done after this pass, in percent.
+		public MultiPassResult(DownloadProcedure procedure, bool isLastPass, int progress)
 		{
 			Procedure = procedure;
 			IsLastPass = isLastPass;
-			Code = code;
+			Progress = progress;
 		}
 
 		public DownloadProcedure Procedure { get; }
 		public bool IsLastPass { get; }
-		public int Code { get; }
+		public int Progress { get; }
 	}
 
 	public class MultiPassErrorReason

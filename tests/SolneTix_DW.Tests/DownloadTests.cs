@@ -92,8 +92,11 @@ public class DownloadTests
 	public void DownloadIsRefusedWithoutInstallationOrIndividualAddress()
 	{
 		var result = Download(NewDevice(0x1105, 482, 484, 485));
-		Assert.Equal("IN1001 - Instalation parameter recall error", new DKDw(new Device(), null).ProgressTexts[(uint)result.Code]);
-		Assert.Empty(result.Procedure.LoadControls.OfType<WriteMem>());
+		var controls = result.Procedure.LoadControls;
+		Assert.Equal("IN1001 - Instalation parameter recall error", new DKDw(new Device(), null).ProgressTexts[(uint)controls.OfType<ProgressText>().Last().TextId]);
+		Assert.IsType<Disconnect>(controls.Last());
+		Assert.InRange(result.Progress, 0, 100);
+		Assert.Empty(controls.OfType<WriteMem>());
 
 		Assert.Null(Download(NewDevice(0, 482, 483, 484, 485)));
 	}
