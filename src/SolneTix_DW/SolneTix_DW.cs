@@ -26,14 +26,14 @@ namespace SolneTix
 			OCsText = new char[512][];
 			for (int i = 0; i < OCsText.Length; i++) OCsText[i] = new char[25];
 
-			Asoc[] ss = new Asoc[MAXASOCS];
+			Asoc[] asocs = new Asoc[MAXASOCS];
 			TablaAsoc_DGs = new ushort[MAXASOCS];
 			TablaAsoc_OCs = new ushort[MAXASOCS];
 			
-			for (int i = 0; i < ss.Length; i++)
+			for (int i = 0; i < asocs.Length; i++)
             {
-                ss[i].DG = 255;
-				ss[i].OC = 255;
+                asocs[i].DG = 255;
+				asocs[i].OC = 255;
 			}
 			TablaDGs = new ushort[MAXASOCS];
 			TablaVisibilidadOCs = new byte[MAXASOCS];
@@ -255,14 +255,14 @@ namespace SolneTix
 
 		protected override MultiPassResult CreateInfoReadImage(DeviceInfoOptions deviceInfoOptions, DeviceAccessType deviceAccessType, ImageSegments imageSegmentsFromPreviousPass)
 		{
-			DownloadProcedure k;
+			DownloadProcedure procedure;
 			switch (CurrentInfoReadPass)
 			{
 				case 0:
-					k = new DownloadProcedure(ApplicationProgram);
-					k.LoadControls.Add(new Connect());
-					k.LoadControls.Add(new LoadImageProp(0, InterfaceObjectPropertyIds.PID_SERIAL_NUMBER));
-					k.LoadControls.Add(new Disconnect());
+					procedure = new DownloadProcedure(ApplicationProgram);
+					procedure.LoadControls.Add(new Connect());
+					procedure.LoadControls.Add(new LoadImageProp(0, InterfaceObjectPropertyIds.PID_SERIAL_NUMBER));
+					procedure.LoadControls.Add(new Disconnect());
 					ImageSegment imgseg = new ImageSegment(new ResourceLocation
 					{
 						AddressSpace = (ResourceAddressSpace)10,
@@ -270,34 +270,34 @@ namespace SolneTix
 						PropertyId = (ushort) InterfaceObjectPropertyIds.PID_SERIAL_NUMBER,
 						Occurrence = 0						
 					}, 6);
-					k.ImageSegments.Add(imgseg);
-					return new MultiPassResult(k, false, 50);
+					procedure.ImageSegments.Add(imgseg);
+					return new MultiPassResult(procedure, false, 50);
 				case 1:
-					k = new DownloadProcedure(ApplicationProgram);
-					k.LoadControls.Add(new Connect());
-					k.LoadControls.Add(new LoadImageMem(269, 1));
+					procedure = new DownloadProcedure(ApplicationProgram);
+					procedure.LoadControls.Add(new Connect());
+					procedure.LoadControls.Add(new LoadImageMem(269, 1));
 					ResourceLocation resourceLocation = default(ResourceLocation);
 					resourceLocation.AddressSpace = ResourceAddressSpace.Memory;
 					resourceLocation.StartAddressOrOffset = 269;
-					k.ImageSegments.Add(new ImageSegment(resourceLocation, 1));
+					procedure.ImageSegments.Add(new ImageSegment(resourceLocation, 1));
 					if (imageSegmentsFromPreviousPass[0].Data[0] == 255)
 					{
-						k.LoadControls.Add(new LoadImageMem(264, 1));
+						procedure.LoadControls.Add(new LoadImageMem(264, 1));
 						ResourceLocation resourceLocation2 = default(ResourceLocation);
 						resourceLocation2.AddressSpace = ResourceAddressSpace.Memory;
 						resourceLocation2.StartAddressOrOffset = 264;
-						k.ImageSegments.Add(new ImageSegment(resourceLocation2, 1));
+						procedure.ImageSegments.Add(new ImageSegment(resourceLocation2, 1));
 					}
-					k.LoadControls.Add(new LoadImageProp(3, InterfaceObjectPropertyIds.PID_PROGRAM_VERSION));
+					procedure.LoadControls.Add(new LoadImageProp(3, InterfaceObjectPropertyIds.PID_PROGRAM_VERSION));
 					ImageSegment imgseg2 = new ImageSegment(new ResourceLocation
 					{
 						AddressSpace = (ResourceAddressSpace)3,
 						InterfaceObjectRef = 3,
 						PropertyId = (ushort)InterfaceObjectPropertyIds.PID_PROGRAM_VERSION
 					}, 5);
-					k.ImageSegments.Add(imgseg2);
-					k.LoadControls.Add(new Disconnect());
-					return new MultiPassResult(k, true, 100);
+					procedure.ImageSegments.Add(imgseg2);
+					procedure.LoadControls.Add(new Disconnect());
+					return new MultiPassResult(procedure, true, 100);
 				default:
 					return MultiPassResult.Empty;
 			}
@@ -441,9 +441,9 @@ namespace SolneTix
 		}
 		private int Read_Instalation()
 		{
-			ParameterInstanceRefCollection paios= Device.ParameterInstanceRefs;
+			ParameterInstanceRefCollection parameterInstanceRefCollection= Device.ParameterInstanceRefs;
 			char[] target = new char[256];
-			IEnumerator<ParameterInstanceRef> enumerator = paios.GetEnumerator();
+			IEnumerator<ParameterInstanceRef> enumerator = parameterInstanceRefCollection.GetEnumerator();
 			int Cuenta = 0;
 			int m;
 			int io;
@@ -517,9 +517,9 @@ namespace SolneTix
 		}
 		private int Read_Scripts()
 		{
-			ParameterInstanceRefCollection paios = Device.ParameterInstanceRefs;
+			ParameterInstanceRefCollection parameterInstanceRefCollection = Device.ParameterInstanceRefs;
 			char[] target = new char[256];
-			IEnumerator<ParameterInstanceRef> enumerator = paios.GetEnumerator();
+			IEnumerator<ParameterInstanceRef> enumerator = parameterInstanceRefCollection.GetEnumerator();
 			int Cuenta = 0;
 			int m = 0;
 			int i;
@@ -579,8 +579,8 @@ namespace SolneTix
 			DataContractSerializer serializador = new DataContractSerializer(TestObject.GetType());
 			MemoryStream ms = new MemoryStream();
 			serializador.WriteObject(ms, TestObject);
-			byte[] Array = ms.ToArray();
-			return Array.Length;
+			byte[] bytes = ms.ToArray();
+			return bytes.Length;
 		}
 
 		public static int StringToInt(char[] ch)
@@ -635,14 +635,14 @@ namespace SolneTix
 			}
 		}
 
-		private static object BytesToStruct(byte[] bytes, Type strcutType, int offset = 0)
+		private static object BytesToStruct(byte[] bytes, Type structType, int offset = 0)
 		{
-			int size = Marshal.SizeOf(strcutType);
+			int size = Marshal.SizeOf(structType);
 			IntPtr buffer = Marshal.AllocHGlobal(size);
 			try
 			{
 				Marshal.Copy(bytes, offset, buffer, size);
-				return Marshal.PtrToStructure(buffer, strcutType);
+				return Marshal.PtrToStructure(buffer, structType);
 			}
 			finally
 			{
