@@ -112,7 +112,7 @@ namespace SolneTix
 			// direccion logica
 
 			ushort DIR = Device.IndividualAddress.Value;
-			if (DIR == 0) DIR = (ushort)0xffff;
+			if (DIR == 0) DIR = 0xffff;
 
 			if (DIR == 0xffff)
 			{
@@ -167,8 +167,8 @@ namespace SolneTix
 				return new MultiPassResult(Download_Procedure, true, 1001);
 			}
 
-			buffer2[23] = (byte)(((int)DIR & 0xff00) >> 8);
-			buffer2[24] = (byte)((int)DIR & 0x00ff);
+			buffer2[23] = (byte)((DIR & 0xff00) >> 8);
+			buffer2[24] = (byte)(DIR & 0x00ff);
 			Array.Copy(TablaDirDali, 0, buffer2, 25, 80);
 			buffer2[255] = ParamGlobalNotification;
 			Array.Copy(TablaFlagsOCs, 0, buffer2, 256, 256 * BLOQUESFLAGS);
@@ -214,7 +214,7 @@ namespace SolneTix
 
 			for (int j = 0; j < (BLOQUESSCRIPT*256); j++)
 			{
-				buffer2[256 * (BLOQUESTABLADIR + BLOQUESFLAGS + BLOQUESASOC + BLOQUESPARAMETROS +BLOQUESASOC2+ BLOQUESESCENAS+BLOQUESGRUPOS) + j] = BloqueParamBINScripts[+j];
+				buffer2[256 * (BLOQUESTABLADIR + BLOQUESFLAGS + BLOQUESASOC + BLOQUESPARAMETROS +BLOQUESASOC2+ BLOQUESESCENAS+BLOQUESGRUPOS) + j] = BloqueParamBINScripts[j];
 			}
 				
 			for (i = 0; i < (BLOQUESTABLADIR+ BLOQUESFLAGS+ BLOQUESASOC + BLOQUESPARAMETROS + BLOQUESASOC2+BLOQUESESCENAS+ BLOQUESGRUPOS+BLOQUESSCRIPT ); i++)
@@ -235,9 +235,9 @@ namespace SolneTix
 			}
 			else
 			{
-				a = (byte)((i-1) / 2 * 2 + 2);
+				a = (i-1) / 2 * 2 + 2;
 			}
-			Download_Procedure.LoadControls.Add(new WriteMem(SP, (uint) SWAPPOS, 7, false, DIRSWAP[a]));
+			Download_Procedure.LoadControls.Add(new WriteMem(SP, SWAPPOS, 7, false, DIRSWAP[a]));
 			Download_Procedure.LoadControls.Add(new Disconnect());
 			
 			return new MultiPassResult(Download_Procedure, true, 100);
@@ -246,7 +246,7 @@ namespace SolneTix
 		public override MultiPassErrorReason OnError(Exception exceptionOccurred)
 		{
 			
-			if (((Type)exceptionOccurred.GetType()) == typeof(COMException) && ((COMException)exceptionOccurred).ErrorCode == -1073468665)
+			if (exceptionOccurred.GetType() == typeof(COMException) && ((COMException)exceptionOccurred).ErrorCode == -1073468665)
 				return new MultiPassErrorReason(true, exceptionOccurred.Message);
 			else
 				return new MultiPassErrorReason(false, exceptionOccurred.Message);
@@ -471,7 +471,7 @@ namespace SolneTix
 				{
 					string BloqueParam;
 					BloqueParam = Instalacion1+Instalacion2;
-					BloqueParamBIN = HexString2Bytes(BloqueParam.ToString(), 65000);
+					BloqueParamBIN = HexString2Bytes(BloqueParam, 65000);
 					TablaDirDali = new byte[80];
 					for (int j = 0; j < 80 ; j++) TablaDirDali[j] = 0xff;
 					TablaParametrosDali = new byte[512];
@@ -545,7 +545,7 @@ namespace SolneTix
 							i = Scripts2.Length;
 						string BloqueParam;
 						BloqueParam = Scripts1 + Scripts2;
-						BloqueParamBINScripts = HexString2Bytes(BloqueParam.ToString(),65000);
+						BloqueParamBINScripts = HexString2Bytes(BloqueParam,65000);
 						}
 				}
 				Cuenta++;
