@@ -124,7 +124,6 @@ namespace SolneTix
 			Download_Procedure.LoadControls.Add(new Connect());
 
 			int i;
-			byte[] buffer0 = new byte[8];
 			byte[][] buffer1 = new byte[MAXDISPOSITIVOS * 32][];
 			for (int j = 0; j < MAXDISPOSITIVOS * 32; j++)
 			{
@@ -173,7 +172,6 @@ namespace SolneTix
 			buffer2[255] = ParamGlobalNotification;
 			Array.Copy(TablaFlagsOCs, 0, buffer2, 256, 256 * BLOQUESFLAGS);
 
-			int xx = 0;
 			for (int j = 0; j < MAXASOCS/2; j++)
 			{
 				if (TablaAsoc_DGs[j] != 0xffff)
@@ -182,7 +180,6 @@ namespace SolneTix
 					buffer2[256 * (BLOQUESFLAGS + BLOQUESTABLADIR ) + j*4 + 1] = (byte)(TablaAsoc_OCs[j] & 0x00ff);
 					buffer2[256 * (BLOQUESFLAGS + BLOQUESTABLADIR ) + j*4 + 2] = (byte)((TablaAsoc_DGs[j] & 0xff00) >> 8);
 					buffer2[256 * (BLOQUESFLAGS + BLOQUESTABLADIR ) + j*4 + 3] = (byte)(TablaAsoc_DGs[j] & 0x00ff);
-					xx++;
 				}
 			}
 
@@ -199,7 +196,6 @@ namespace SolneTix
 					buffer2[256 * (BLOQUESTABLADIR + BLOQUESFLAGS + BLOQUESASOC + BLOQUESPARAMETROS) + (j - 1024) * 4 +1] = (byte)(TablaAsoc_OCs[j] & 0x00ff);
 					buffer2[256 * (BLOQUESTABLADIR + BLOQUESFLAGS + BLOQUESASOC + BLOQUESPARAMETROS)+ (j - 1024) * 4 +2] = (byte)((TablaAsoc_DGs[j] & 0xff00) >> 8);
 					buffer2[256 * (BLOQUESTABLADIR + BLOQUESFLAGS + BLOQUESASOC + BLOQUESPARAMETROS) + (j - 1024) * 4 + 3] = (byte)(TablaAsoc_DGs[j] & 0x00ff);
-					xx++;
 				}
 			}
 
@@ -219,7 +215,6 @@ namespace SolneTix
 				
 			for (i = 0; i < (BLOQUESTABLADIR+ BLOQUESFLAGS+ BLOQUESASOC + BLOQUESPARAMETROS + BLOQUESASOC2+BLOQUESESCENAS+ BLOQUESGRUPOS+BLOQUESSCRIPT ); i++)
 			{
-				buffer0[0] = (byte)(i);
 				Download_Procedure.LoadControls.Add(new WriteMem(SP, SWAPPOS, 7, false, DIRSWAP[i]));
 				for (int j = 0; j < 32; j++)
 				{					
@@ -369,7 +364,6 @@ namespace SolneTix
                 TablaDGs[i] = 0xff;
             }
 			ComObjectInstanceRefCollection comObjectInstanceRefCollection = Device.ComObjectInstanceRefs;
-			char[] target = new char[256];
 			IEnumerator<ComObjectInstanceRef> enumerator = comObjectInstanceRefCollection.GetEnumerator();
 			int n = 0;
 			while (enumerator.MoveNext())
@@ -415,7 +409,6 @@ namespace SolneTix
 			byte Flags = 0;
 			int i;
 			ComObjectInstanceRefCollection comObjectInstanceRefCollection = Device.ComObjectInstanceRefs;
-			char[] target = new char[256];
 
 			IEnumerator<ComObjectInstanceRef> enumerator = comObjectInstanceRefCollection.GetEnumerator();
 			for (i = 0; i < MAXASOCS; i++)
@@ -442,13 +435,11 @@ namespace SolneTix
 		private int Read_Instalation()
 		{
 			ParameterInstanceRefCollection parameterInstanceRefCollection= Device.ParameterInstanceRefs;
-			char[] target = new char[256];
 			IEnumerator<ParameterInstanceRef> enumerator = parameterInstanceRefCollection.GetEnumerator();
 			int Cuenta = 0;
 			int m;
 			int io;
 
-			byte[] InstalacionBin = new byte[65000];
 			byte[] BloqueParamBIN ;
 			BloqueParamBIN = new byte[65000];
 			for (int j0 = 0; j0 < 65000; j0++) BloqueParamBIN[j0] = 0xff;
@@ -518,11 +509,9 @@ namespace SolneTix
 		private int Read_Scripts()
 		{
 			ParameterInstanceRefCollection parameterInstanceRefCollection = Device.ParameterInstanceRefs;
-			char[] target = new char[256];
 			IEnumerator<ParameterInstanceRef> enumerator = parameterInstanceRefCollection.GetEnumerator();
 			int Cuenta = 0;
 			int m = 0;
-			int i;
 			while (enumerator.MoveNext())
 			{
 				ParameterInstanceRef ParSel = enumerator.Current;
@@ -541,8 +530,6 @@ namespace SolneTix
 				{
 					if (Scripts1.Length > 0 && Scripts2.Length > 0)
 						{
-							i = Scripts1.Length;
-							i = Scripts2.Length;
 						string BloqueParam;
 						BloqueParam = Scripts1 + Scripts2;
 						BloqueParamBINScripts = HexString2Bytes(BloqueParam,65000);
